@@ -351,11 +351,10 @@ namespace CalneLia
                     {
                         // Bytes from failed attempts are still added, so liveBytes can exceed
                         // totalBytes when retries happen.
-                        Action<long> bytesFn = delegate(long n)
-                                {
+                        HttpDownload(url, local, delegate(long n)
+                        {
                             Bytes(Interlocked.Add(ref liveBytes, n), totalBytes);
-                        };
-                        HttpDownload(url, local, bytesFn);
+                        });
                         string sum = Sha256File(local);
                         // The hash is checked after the file has already replaced dest, so a bad
                         // download stays on disk until a later attempt overwrites it.
