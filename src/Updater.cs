@@ -254,7 +254,7 @@ namespace CalneLia
                     lastErr = e;
                     // Waits 2 s after the first failure and 4 s after the second; the third
                     // failure is not followed by a wait.
-                    if (attempt < 3) { Status("Nie udalo sie polaczyc (" + attempt + "/3), ponawiam za chwile..."); System.Threading.Thread.Sleep(2000 * attempt); }
+                    if (attempt < 3) { Status("Nie udalo sie polaczyc (" + attempt + "/3), ponawiam za chwile..."); Thread.Sleep(2000 * attempt); }
                 }
             }
             // lastErr is cleared on success, so it is non-null only when all three attempts
