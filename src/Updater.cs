@@ -325,7 +325,7 @@ namespace CalneLia
             object sync = new object();
             List<string> failures = new List<string>();
             ParallelOptions opt = new ParallelOptions();
-            // Matches no more than the connection limit of 16 set in PrepareTls.
+            // Stays below the connection limit of 16 set in PrepareTls.
             opt.MaxDegreeOfParallelism = 6;
             Parallel.ForEach(todo, opt, delegate(ManifestEntry file)
             {
